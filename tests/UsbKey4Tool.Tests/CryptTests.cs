@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Xunit;
+using static UsbKey4Tool.NativeHelper;
 
 namespace UsbKey4Tool.Tests
 {
@@ -9,14 +10,14 @@ namespace UsbKey4Tool.Tests
         [Fact]
         public void GeneratedKeyPairWorksInTheKeysFormat()
         {
-            NativeHelper.R_RSA_PUBLIC_KEY rPub = new NativeHelper.R_RSA_PUBLIC_KEY();
-            NativeHelper.R_RSA_PRIVATE_KEY rPri = new NativeHelper.R_RSA_PRIVATE_KEY();
-            Assert.Equal(0, NativeHelper.R_GenerateRsaKeys(ref rPub, ref rPri));
+            R_RSA_PUBLIC_KEY rPub = new R_RSA_PUBLIC_KEY();
+            R_RSA_PRIVATE_KEY rPri = new R_RSA_PRIVATE_KEY();
+            Assert.Equal(0, R_GenerateRsaKeys(ref rPub, ref rPri));
             Assert.Equal(1024u, rPub.bits);
             Assert.Equal(1024u, rPri.bits);
 
-            NativeHelper.S4_RSA_PUBLIC_KEY pub = NativeHelper.ToS4RsaPublicKey(rPub);
-            NativeHelper.S4_RSA_PRIVATE_KEY pri = NativeHelper.ToS4RsaPrivateKey(rPri);
+            S4_RSA_PUBLIC_KEY pub = ToS4RsaPublicKey(rPub);
+            S4_RSA_PRIVATE_KEY pri = ToS4RsaPrivateKey(rPri);
             using RSA publicHalf = RSA.Create();
             publicHalf.ImportParameters(new RSAParameters { Modulus = pub.modulus, Exponent = pub.exponent });
             using RSA privateHalf = RSA.Create();
@@ -35,9 +36,9 @@ namespace UsbKey4Tool.Tests
             byte[] sealedSecret = publicHalf.Encrypt(secret, RSAEncryptionPadding.OaepSHA1);
             Assert.Equal(secret, privateHalf.Decrypt(sealedSecret, RSAEncryptionPadding.OaepSHA1));
 
-            NativeHelper.R_RSA_PUBLIC_KEY rPub2 = new NativeHelper.R_RSA_PUBLIC_KEY();
-            NativeHelper.R_RSA_PRIVATE_KEY rPri2 = new NativeHelper.R_RSA_PRIVATE_KEY();
-            Assert.Equal(0, NativeHelper.R_GenerateRsaKeys(ref rPub2, ref rPri2));
+            R_RSA_PUBLIC_KEY rPub2 = new R_RSA_PUBLIC_KEY();
+            R_RSA_PRIVATE_KEY rPri2 = new R_RSA_PRIVATE_KEY();
+            Assert.Equal(0, R_GenerateRsaKeys(ref rPub2, ref rPri2));
             Assert.NotEqual(rPub.modulus, rPub2.modulus);
         }
     }

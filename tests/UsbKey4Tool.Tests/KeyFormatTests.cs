@@ -1,5 +1,6 @@
 using System;
 using Xunit;
+using static UsbKey4Tool.NativeHelper;
 
 namespace UsbKey4Tool.Tests
 {
@@ -13,9 +14,9 @@ namespace UsbKey4Tool.Tests
             return b;
         }
 
-        static NativeHelper.R_RSA_PRIVATE_KEY PrivateKey()
+        static R_RSA_PRIVATE_KEY PrivateKey()
         {
-            NativeHelper.R_RSA_PRIVATE_KEY r = new NativeHelper.R_RSA_PRIVATE_KEY();
+            R_RSA_PRIVATE_KEY r = new R_RSA_PRIVATE_KEY();
             r.bits = 1024;
             r.modulus = Pattern(128, 1);
             r.publicExponent = Pattern(128, 2);
@@ -29,14 +30,14 @@ namespace UsbKey4Tool.Tests
         [Fact]
         public void KeyPairIsPutIntoTheKeysFormat()
         {
-            NativeHelper.R_RSA_PUBLIC_KEY rPub = new NativeHelper.R_RSA_PUBLIC_KEY();
+            R_RSA_PUBLIC_KEY rPub = new R_RSA_PUBLIC_KEY();
             rPub.bits = 1024;
             rPub.modulus = Pattern(128, 1);
             rPub.exponent = Pattern(128, 2);
-            NativeHelper.R_RSA_PRIVATE_KEY rPri = PrivateKey();
+            R_RSA_PRIVATE_KEY rPri = PrivateKey();
 
-            byte[] pub = NativeHelper.GetBytes(NativeHelper.ToS4RsaPublicKey(rPub));
-            byte[] pri = NativeHelper.GetBytes(NativeHelper.ToS4RsaPrivateKey(rPri));
+            byte[] pub = GetBytes(ToS4RsaPublicKey(rPub));
+            byte[] pri = GetBytes(ToS4RsaPrivateKey(rPri));
 
             Assert.Equal(256, pub.Length);
             Assert.Equal(rPub.modulus, pub[0..128]);
@@ -53,9 +54,9 @@ namespace UsbKey4Tool.Tests
         [Fact]
         public void PrivateKeyIsReadBack()
         {
-            NativeHelper.R_RSA_PRIVATE_KEY r = PrivateKey();
+            R_RSA_PRIVATE_KEY r = PrivateKey();
 
-            NativeHelper.S4_RSA_PRIVATE_KEY s = NativeHelper.GetS4PriKey(NativeHelper.GetBytes(NativeHelper.ToS4RsaPrivateKey(r)));
+            S4_RSA_PRIVATE_KEY s = GetS4PriKey(GetBytes(ToS4RsaPrivateKey(r)));
 
             Assert.Equal(r.modulus, s.modulus);
             Assert.Equal(r.publicExponent, s.publicExponent);
@@ -68,9 +69,9 @@ namespace UsbKey4Tool.Tests
         [Fact]
         public void ShortBytesOrNullFieldsThrow()
         {
-            Assert.Throws<ArgumentException>(() => NativeHelper.GetS4PriKey(new byte[703]));
-            Assert.Throws<ArgumentNullException>(() => NativeHelper.GetBytes(new NativeHelper.S4_RSA_PRIVATE_KEY()));
-            Assert.Throws<ArgumentNullException>(() => NativeHelper.GetBytes(new NativeHelper.S4_RSA_PUBLIC_KEY()));
+            Assert.Throws<ArgumentException>(() => GetS4PriKey(new byte[703]));
+            Assert.Throws<ArgumentNullException>(() => GetBytes(new S4_RSA_PRIVATE_KEY()));
+            Assert.Throws<ArgumentNullException>(() => GetBytes(new S4_RSA_PUBLIC_KEY()));
         }
     }
 }
