@@ -131,7 +131,7 @@ unsigned int S4Control(SENSE4_CONTEXT *ctx, unsigned int code, unsigned char *in
                        unsigned char *out, unsigned int outLen, unsigned int *ret)
 {
     unsigned char buf[8];
-    unsigned int n = 0, space = free_space();
+    unsigned int n = 0, space;
     if (!opened) return S4_INVALID_PARAMETER;
     switch (code) {
     case S4_LED_UP: case S4_LED_DOWN: case S4_LED_WINK:
@@ -141,7 +141,7 @@ unsigned int S4Control(SENSE4_CONTEXT *ctx, unsigned int code, unsigned char *in
     case S4_GET_SERIAL_NUMBER: memcpy(buf, key_id, n = 8); break;
     case S4_GET_VM_TYPE: buf[n++] = S4_VM_51; break;
     case S4_GET_DEVICE_USABLE_SPACE:
-        for (; n < 4; n++) buf[n] = (unsigned char)(space >> (8 * n));
+        for (space = free_space(); n < 4; n++) buf[n] = (unsigned char)(space >> (8 * n));
         break;
     case S4_SET_DEVICE_ID:
         if (!verified[1]) return S4_INSUFFICIENT_SECU_STATE;
@@ -214,7 +214,7 @@ unsigned int S4WriteFile(SENSE4_CONTEXT *ctx, char *fileId, unsigned int offset,
                          unsigned int bufferSize, unsigned int fileSize, unsigned int *written,
                          unsigned int flags, unsigned int fileType)
 {
-    int f, slot;
+    int f;
     if (!opened) return S4_INVALID_PARAMETER;
     if (!verified[1]) return S4_INSUFFICIENT_SECU_STATE;
     if (find_dir(cur) < 0) return S4_FILE_NOT_FOUND;
@@ -222,23 +222,24 @@ unsigned int S4WriteFile(SENSE4_CONTEXT *ctx, char *fileId, unsigned int offset,
     if (flags == S4_CREATE_NEW) {
         if (f >= 0) return S4_FILE_EXIST;
         if (fileSize > free_space()) return S4_INSUFFICIENT_SPACE;
-        if ((unsigned long long)offset + bufferSize > fileSize) return S4_OFFSET_BEYOND;
+    } else if (flags != S4_UPDATE_FILE) {
+        return S4_UNSUPPORTED;
+    } else if (f < 0) {
+        return S4_FILE_NOT_FOUND;
+    }
+    /* f < 0 here means a new file of fileSize bytes, made only once the write fits. */
+    if ((unsigned long long)offset + bufferSize > (f < 0 ? fileSize : files[f].size)) return S4_OFFSET_BEYOND;
+    if (f < 0) {
         if (strlen(fileId) >= NAME) return S4_INVALID_PARAMETER;
-        for (slot = 0; slot < MAX_FILES && files[slot].used; slot++) ;
-        if (slot == MAX_FILES) return S4_INSUFFICIENT_SPACE;
-        f = slot;
+        for (f = 0; f < MAX_FILES && files[f].used; f++) ;
+        if (f == MAX_FILES) return S4_INSUFFICIENT_SPACE;
         files[f].used = 1;
         strcpy(files[f].dir, cur);
         strcpy(files[f].id, fileId);
         files[f].type = fileType;
         files[f].size = fileSize;
         files[f].data = calloc(fileSize + 1, 1);
-    } else if (flags != S4_UPDATE_FILE) {
-        return S4_UNSUPPORTED;
-    } else if (f < 0) {
-        return S4_FILE_NOT_FOUND;
     }
-    if ((unsigned long long)offset + bufferSize > files[f].size) return S4_OFFSET_BEYOND;
     memcpy(files[f].data + offset, buffer, bufferSize);
     *written = bufferSize;
     return S4_SUCCESS;
