@@ -140,7 +140,7 @@ namespace UsbKey4Tool {
         // XRAM 操作越界
          public static  uint S4_CODE_XRAM_RANGE = (1 << 21);
         // 未知错误
-         public static  uint S4_ERROR_UNKNOWN = (4294967295);
+         public static  uint S4_ERROR_UNKNOWN = uint.MaxValue;
          
         //------------------------定义结构体------------------------
 
